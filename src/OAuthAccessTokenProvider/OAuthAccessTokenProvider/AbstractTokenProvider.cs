@@ -60,13 +60,15 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
         /// <inheritdoc />
         public async Task<AuthorizationHeaders> GetAuthorizationHeadersAsync()
         {
-            if (_accessToken == null || (_accessToken.IsExpired() && string.IsNullOrEmpty(_accessToken.RefreshToken)))
+            if (_accessToken == null)
             {
                 _accessToken = await GetObsaDexAccessTokenAsync().ConfigureAwait(false);
             }
             else if (_accessToken.IsExpired())
             {
-                _accessToken = await RefreshObsaDexAccessTokenAsync(_accessToken.RefreshToken).ConfigureAwait(false);
+                _accessToken = string.IsNullOrEmpty(_accessToken.RefreshToken)
+                    ? await GetObsaDexAccessTokenAsync().ConfigureAwait(false)
+                    : await RefreshObsaDexAccessTokenAsync(_accessToken.RefreshToken).ConfigureAwait(false);
             }
 
             return new AuthorizationHeaders(_accessToken.AccessToken);
