@@ -149,7 +149,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider.Tests
         }
 
         [Fact]
-        public async Task NonJsonFailureAndFailedRefreshThrowFromEveryGrant()
+        public async Task NonJsonFailureThrowsFromEveryGrantAndRefusedRefreshFallsBackToTheGrant()
         {
             var failing = new FakeServer((r, b) => new HttpResponseMessage(HttpStatusCode.BadGateway) { Content = new StringContent("<html>bad gateway</html>") });
             var thrown = await Assert.ThrowsAsync<UnexpectedServerResponseException>(
@@ -159,12 +159,13 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider.Tests
                 new SimplePkceAccessTokenProvider("code1", _config, _redirectUri, failing.Client(), "verifier").GetAuthorizationHeadersAsync);
 
             var count = 0;
-            var refreshRefused = new FakeServer((r, b) => count++ == 0
-                ? FakeServer.Token("t1", expiresIn: 0, refreshToken: "r1")
-                : FakeServer.Json(HttpStatusCode.BadRequest, new { error = "invalid_grant" }));
+            var refreshRefused = new FakeServer((r, b) => b.Contains("grant_type=refresh_token")
+                ? FakeServer.Json(HttpStatusCode.BadRequest, new { error = "invalid_grant" })
+                : FakeServer.Token("t" + count++, expiresIn: 0, refreshToken: "r1"));
             var provider = new ResourceOwnerPasswordCredentialAccessTokenProvider(_config, refreshRefused.Client(), "ann@test", "pw");
             await provider.GetAuthorizationHeadersAsync();
-            await Assert.ThrowsAsync<InvalidGrantException>(provider.GetAuthorizationHeadersAsync);
+            Assert.Equal("Bearer " + FakeServer.Jwt(new { jti = "t1" }), await BearerOf(provider));
+            Assert.Equal(new[] { "password", "refresh_token", "password" }, Enumerable.Range(0, 3).Select(i => refreshRefused.Form(i)["grant_type"]));
         }
 
         [Fact]

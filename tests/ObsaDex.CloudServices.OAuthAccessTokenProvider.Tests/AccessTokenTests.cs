@@ -43,7 +43,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider.Tests
 
             token.Scope = "tsc.default, obsadex.Trusted.read";
             Assert.Throws<InvalidScopeException>(() => token.ToPublicClientSafeAccessToken());
-            token.Scope = "admin";
+            token.Scope = "openid admin";
             Assert.Throws<InvalidScopeException>(() => token.ToPublicClientSafeAccessToken());
         }
     }

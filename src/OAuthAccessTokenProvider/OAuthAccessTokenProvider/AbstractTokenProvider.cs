@@ -66,9 +66,17 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
             }
             else if (_accessToken.IsExpired())
             {
-                _accessToken = string.IsNullOrEmpty(_accessToken.RefreshToken)
-                    ? await GetObsaDexAccessTokenAsync().ConfigureAwait(false)
-                    : await RefreshObsaDexAccessTokenAsync(_accessToken.RefreshToken).ConfigureAwait(false);
+                try
+                {
+                    _accessToken = string.IsNullOrEmpty(_accessToken.RefreshToken)
+                        ? await GetObsaDexAccessTokenAsync().ConfigureAwait(false)
+                        : await RefreshObsaDexAccessTokenAsync(_accessToken.RefreshToken).ConfigureAwait(false);
+                }
+                catch (InvalidGrantException) when (!string.IsNullOrEmpty(_accessToken.RefreshToken))
+                {
+                    // the refresh token was refused: fall back to the provider's own grant
+                    _accessToken = await GetObsaDexAccessTokenAsync().ConfigureAwait(false);
+                }
             }
 
             return new AuthorizationHeaders(_accessToken.AccessToken);

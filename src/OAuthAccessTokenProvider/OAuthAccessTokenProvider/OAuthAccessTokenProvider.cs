@@ -137,7 +137,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
             {
                 return true;
             }
-            var scopesEnumerable = scopeInput.Split(',').Select(s => s.Trim());
+            var scopesEnumerable = scopeInput.Split(',', ' ').Select(s => s.Trim());
             var result = !scopesEnumerable.Any(
                 s => s
                     .Split('.')
