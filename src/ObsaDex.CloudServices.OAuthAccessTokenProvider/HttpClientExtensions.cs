@@ -63,7 +63,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
 
                 try
                 {
-                    var ex2 =
+                    var translatedException =
                         InternalTranslateException(
                             exceptionTranslator,
                             new HttpOperationException(
@@ -72,9 +72,9 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
                                 Response = new HttpResponseMessageWrapper(response, responseBody)
                             });
 
-                    if (ex2 != null)
+                    if (translatedException != null)
                     {
-                        throw ex2;
+                        throw translatedException;
                     }
 
                     return result;
@@ -226,7 +226,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
 
                 try
                 {
-                    var ex2 =
+                    var translatedException =
                         InternalTranslateException(
                             exceptionTranslator,
                             new HttpOperationException(
@@ -235,9 +235,9 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
                                 Response = new HttpResponseMessageWrapper(response, responseBody)
                             });
 
-                    if (ex2 != null)
+                    if (translatedException != null)
                     {
-                        throw ex2;
+                        throw translatedException;
                     }
 
                     return result;
