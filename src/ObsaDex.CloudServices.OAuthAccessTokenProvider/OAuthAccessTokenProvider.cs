@@ -138,12 +138,11 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
                 return true;
             }
             var scopesEnumerable = scopeInput.Split(',', ' ').Select(s => s.Trim());
-            var result = !scopesEnumerable.Any(
+            return !scopesEnumerable.Any(
                 s => s
                     .Split('.')
                     .Any(ns => _clientUnsafeNamespaces.Contains(ns, StringComparer.OrdinalIgnoreCase))
             );
-            return result;
         }
     }
 

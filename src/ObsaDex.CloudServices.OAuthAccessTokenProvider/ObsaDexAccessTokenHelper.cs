@@ -25,7 +25,7 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
             var clientIdClaim = jwtToken.Payload.Claims.FirstOrDefault(c => c.Type.Contains(_clientIdClaimType))?.Value;
             var clientGroupIdClaim = jwtToken.Payload.Claims.FirstOrDefault(c => c.Type.Contains(_clientGroupIdClaimType))?.Value;
 
-            var accessToken = new ObsaDexAccessToken
+            return new ObsaDexAccessToken
             {
                 CreationTime = DateTime.Now,
                 AccessToken = tokenResponse.AccessToken,
@@ -40,8 +40,6 @@ namespace ObsaDex.CloudServices.OAuthAccessTokenProvider
                 ClientGroupId = clientGroupIdClaim,
                 Scope = tokenResponse.Scope?.Replace(' ', ',')
             };
-
-            return accessToken;
         }
     }
 }
